@@ -655,8 +655,8 @@ namespace TPMControlUtility
 
                 config.sendDataThread = new Thread(new ThreadStart(this.ServerDataProvider));
                 config.sendDataThread.IsBackground = true;
-                config.sendDataThread.Start();
                 config.running = true;
+                config.sendDataThread.Start();
 
                 return COMMAND_ACK;
             }
@@ -1008,7 +1008,7 @@ namespace TPMControlUtility
                         {
                             try
                             {
-                                clients_emg[i].GetStream().BeginWrite(emgbytes, 0, emgbytes.Length, null, null);
+                                clients_emg[i].GetStream().Write(emgbytes, 0, emgbytes.Length);
                             }
                             catch (Exception e)
                             {
@@ -1025,7 +1025,7 @@ namespace TPMControlUtility
                         {
                             try
                             {
-                                clients_acc[i].GetStream().BeginWrite(accbytes, 0, accbytes.Length, null, null);
+                                clients_acc[i].GetStream().Write(accbytes, 0, accbytes.Length);
                             }
                             catch (Exception e)
                             {
