@@ -60,7 +60,7 @@ namespace Utilities
 
 namespace TPMSupport
 {
-    // The 16 slots of the base, kept current while started.
+    // The 16 slots of the base, kept current while started and the base is in monitor mode.
     public class StatusControl : UserControl
     {
         public TPM tpm;
@@ -90,6 +90,8 @@ namespace TPMSupport
 
         private void ShowSlots()
         {
+            if (!tpm.Monitoring)
+                return;
             for (int i = 0; i < slots.Length; i++)
             {
                 Sensor sensor = tpm.sensors[i];
