@@ -160,10 +160,13 @@ namespace TPMControlUtility
             //Add new user configuration
             SdkConfigParams config = new SdkConfigParams();
             config.commClient = client;
-            configs.Add(config);
+            lock (configs)
+            {
+                configs.Add(config);
 
-            //update first user
-            UpdateMasterUser();
+                //update first user
+                UpdateMasterUser();
+            }
 
             //get communication stream
             NetworkStream stream = client.GetStream();
@@ -222,6 +225,8 @@ namespace TPMControlUtility
                         {
                             quit = true;
                         }
+                        if (quit)
+                            break;
 
                         
                     }
@@ -232,9 +237,17 @@ namespace TPMControlUtility
 
             
             //cleanup
+            if (config.running)
+            {
+                config.running = false;
+                config.sendDataThread.Join();
+            }
             client.Close();
-            configs.Remove(config);
-            UpdateMasterUser();
+            lock (configs)
+            {
+                configs.Remove(config);
+                UpdateMasterUser();
+            }
 
         }
 
@@ -251,10 +264,13 @@ namespace TPMControlUtility
 
         private SdkConfigParams GetMasterConfig()
         {
-            foreach (SdkConfigParams c in configs)
+            lock (configs)
             {
-                if (c.firstUser)
-                    return c;
+                foreach (SdkConfigParams c in configs)
+                {
+                    if (c.firstUser)
+                        return c;
+                }
             }
             return null;
         }
@@ -304,10 +320,6 @@ namespace TPMControlUtility
                     case "PAIR":
                         io.Write(Encoding.ASCII.GetBytes("PAIR INITIATED, PRESS AND HOLD SENSOR BUTTON TO COMPLETE PAIR" + COMMAND_TERMINATOR), 0, Encoding.ASCII.GetBytes("PAIR INITIATED, PRESS AND HOLD SENSOR BUTTON TO COMPLETE PAIR" + COMMAND_TERMINATOR).Length);
                         PairSensor(slot);
-                        UInt32 id;
-                        UInt16 fw1;
-                        byte type;
-                        m_tpm.PairSensor((byte)slot, out id, out fw1, out type);
                         return "SENSOR " + (slot + 1) + " PAIR COMPLETE";
                     case "CHANNELCOUNT?":
                         if (m_tpm.sensorInfo[slot].Type == (int)TPMSupport.SensorType.TRIGNO_IMU)
@@ -402,6 +414,8 @@ namespace TPMControlUtility
                                 pin2 <<= 1;
                             }
                         }
+                        pin1 |= (UInt16)(WSSettingsManager.Get().Settings.DGMDigPin1 & ~(1 << slot));
+                        pin2 |= (UInt16)(WSSettingsManager.Get().Settings.DGMDigPin2 & ~(1 << slot));
                         m_tpm.SetDigitalIOPins(pin1, pin2);
                         WSSettings userSettings = WSSettingsManager.Get().Settings;
                         userSettings.DGMDigPin1 = pin1;
@@ -468,8 +482,8 @@ namespace TPMControlUtility
                         chan -= 1;
 
                         if (chan > 1 && 
-                            m_tpm.sensorInfo[slot].Type == (int)TPMSupport.SensorType.TRIGNO_LOAD_CELL
-                            && m_tpm.sensorInfo[slot].Type == (int)TPMSupport.SensorType.TRIGNO_TRIGGER)
+                            (m_tpm.sensorInfo[slot].Type == (int)TPMSupport.SensorType.TRIGNO_LOAD_CELL
+                            || m_tpm.sensorInfo[slot].Type == (int)TPMSupport.SensorType.TRIGNO_TRIGGER))
                             return "INVALID CHANNEL NUMBER";
                         else if(chan > 3 && m_tpm.sensorInfo[slot].Type != (int)TPMSupport.SensorType.TRIGNO_IMU)
                             return "INVALID CHANNEL NUMBER";
@@ -924,7 +938,7 @@ namespace TPMControlUtility
 
 
                     //interleave data
-                    numPts = 16 * count[0];
+                    numPts = 16 * Math.Max(count[0], maxFrame);
                     float[] emgwave = new float[numPts];
                     for (int i = 0; i < 16; ++i)
                     {
@@ -1014,6 +1028,7 @@ namespace TPMControlUtility
                             {
                                 if (clients_emg[i].Connected == false)
                                 {
+                                    clients_emg[i].Close();
                                     clients_emg.RemoveAt(i);
                                     i--;
                                 }
@@ -1031,6 +1046,7 @@ namespace TPMControlUtility
                             {
                                 if (clients_acc[i].Connected == false)
                                 {
+                                    clients_acc[i].Close();
                                     clients_acc.RemoveAt(i);
                                     i--;
                                 }

@@ -93,6 +93,7 @@ namespace TPMControlUtility.Tests
                 Assert.Contains("<DGMDigPin2>2</DGMDigPin2>", File.ReadAllText(Path.Combine(Environment.GetEnvironmentVariable("TPM_STANDIN_DIR"), "settings.xml")));
                 Assert.Equal("Sensor 1 set to MODE 2 (Sensor only supports 2 modes)", client.Send("SENSOR 1 SETMODE 4"));
                 Assert.Equal("MODE 2 (ACC 6g)", client.Send("SENSOR 1 MODE?"));
+                Assert.Equal("MODE 3", client.Send("SENSOR 2 MODE?"));
                 Assert.Equal("INVALID MODE (MUST BE MODE 1-4)", client.Send("SENSOR 1 SETMODE 9"));
             }
         }
@@ -156,6 +157,20 @@ namespace TPMControlUtility.Tests
                 last.Close();
                 SpinWait.SpinUntil(() => !server.configs[0].running, 5000);
                 Assert.False(server.configs[0].running);
+            }
+
+            // The master leaving without QUIT ends its stream.
+            SpinWait.SpinUntil(() => server.configs.Count == 0, 5000);
+            using (TcpClient left = Connect(settings.HFDataPort))
+            {
+                using (SdkClient master = new SdkClient(settings.CommandPort))
+                    Assert.Equal("OK", master.Send("START"));
+                Thread.Sleep(500);
+                byte[] buffer = new byte[65536];
+                while (left.Available > 0)
+                    left.GetStream().Read(buffer, 0, buffer.Length);
+                Thread.Sleep(300);
+                Assert.Equal(0, left.Available);
             }
         }
 
