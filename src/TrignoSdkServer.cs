@@ -414,10 +414,10 @@ namespace TPMControlUtility
                                 pin2 <<= 1;
                             }
                         }
-                        pin1 |= (UInt16)(WSSettingsManager.Get().Settings.DGMDigPin1 & ~(1 << slot));
-                        pin2 |= (UInt16)(WSSettingsManager.Get().Settings.DGMDigPin2 & ~(1 << slot));
-                        m_tpm.SetDigitalIOPins(pin1, pin2);
                         WSSettings userSettings = WSSettingsManager.Get().Settings;
+                        pin1 |= (UInt16)(userSettings.DGMDigPin1 & ~(1 << slot));
+                        pin2 |= (UInt16)(userSettings.DGMDigPin2 & ~(1 << slot));
+                        m_tpm.SetDigitalIOPins(pin1, pin2);
                         userSettings.DGMDigPin1 = pin1;
                         userSettings.DGMDigPin2 = pin2;
                         WSSettingsManager.Get().SaveSettings(true);
