@@ -342,7 +342,7 @@ namespace TPMControlUtility
                         if (param.Length < 4 || !Int32.TryParse(param[3], out mode))
                             return COMMAND_NAK;
                         mode -= 1;
-                        string t_mode = "";
+                        string modeNote = "";
                         if(mode > 1)
                         {
                             switch (m_tpm.sensorInfo[slot].Type)
@@ -358,11 +358,11 @@ namespace TPMControlUtility
                                 case (int)SensorType.TRIGNO_EKG:
                                 case (int)SensorType.TRIGNO_MINI_HEAD:
                                     mode -= 2;
-                                    t_mode = " (Sensor only supports 2 modes)";
+                                    modeNote = " (Sensor only supports 2 modes)";
                                     break;
                                 case (int)SensorType.TRIGNO_TRIGGER:
                                     mode = 0;
-                                    t_mode = "Sensor does not have configurable mode";
+                                    modeNote = "Sensor does not have configurable mode";
                                     break;
                             }
                         }
@@ -371,25 +371,25 @@ namespace TPMControlUtility
 
                         m_tpm.StopMonitorMode();
 
-                        bool v2 = false;
-                        bool v3 = false;
+                        bool pin1On = false;
+                        bool pin2On = false;
                         switch(mode)
                         {
                             case 0: 
-                                v2 = false; 
-                                v3 = false;
+                                pin1On = false; 
+                                pin2On = false;
                                 break;
                             case 1: 
-                                v2 = true; 
-                                v3 = false;
+                                pin1On = true; 
+                                pin2On = false;
                                 break;
                             case 2: 
-                                v2 = false; 
-                                v3 = true;
+                                pin1On = false; 
+                                pin2On = true;
                                 break;
                             case 3: 
-                                v2 = true; 
-                                v3 = true;
+                                pin1On = true; 
+                                pin2On = true;
                                 break;
                         }
                         UInt16 pin1 = 0;
@@ -398,12 +398,12 @@ namespace TPMControlUtility
                         {
                             if(i == slot)
                             {
-                                if (v2)
+                                if (pin1On)
                                     pin1 |= 1;
                                 else
                                     pin1 |= 0;
 
-                                if (v3)
+                                if (pin2On)
                                     pin2 |= 1;
                                 else
                                     pin2 |= 0;
@@ -424,7 +424,7 @@ namespace TPMControlUtility
                         m_tpm.StartMonitorMode();
 
 
-                        return "Sensor " + (slot + 1) + " set to MODE " + (mode + 1) + t_mode; 
+                        return "Sensor " + (slot + 1) + " set to MODE " + (mode + 1) + modeNote; 
                     case "MODE?":
                         byte digPin = m_tpm.sensors[slot].digitalIO;
                         if (m_tpm.sensorInfo[slot].Type == (int)TPMSupport.SensorType.TRIGNO_IM)
@@ -711,25 +711,25 @@ namespace TPMControlUtility
 
         public float GetSensorGain(int senSlot, int senType, int chan)
         {
-            bool breaker = false;
-            bool breakout = false;
+            bool pin1On = false;
+            bool pin2On = false;
             WSSettings userSettings = WSSettingsManager.Get().Settings;
 
-            UInt16 dig0 = userSettings.DGMDigPin1;
-            UInt16 dig1 = userSettings.DGMDigPin2;
+            UInt16 pin1 = userSettings.DGMDigPin1;
+            UInt16 pin2 = userSettings.DGMDigPin2;
 
             for (int i = 0; i < 16; ++i)
             {
-                breaker = ((dig0 & 1) == 1);
-                breakout = ((dig1 & 1) == 1);
+                pin1On = ((pin1 & 1) == 1);
+                pin2On = ((pin2 & 1) == 1);
                 if (i == senSlot)
                     break;
-                dig0 >>= 1;
-                dig1 >>= 1;
+                pin1 >>= 1;
+                pin2 >>= 1;
             }
 
             SensorBase sensor = new SensorBase();
-            int conf = (breaker ? 1 : 0) + (breakout ? 2 : 0);
+            int conf = (pin1On ? 1 : 0) + (pin2On ? 2 : 0);
             
             switch (senType)
             {
@@ -764,25 +764,25 @@ namespace TPMControlUtility
 
         public float GetSensorOffset(int senSlot, int senType, int chan)
         {
-            bool breaker = false;
-            bool breakout = false;
+            bool pin1On = false;
+            bool pin2On = false;
             WSSettings userSettings = WSSettingsManager.Get().Settings;
 
-            UInt16 dig0 = userSettings.DGMDigPin1;
-            UInt16 dig1 = userSettings.DGMDigPin2;
+            UInt16 pin1 = userSettings.DGMDigPin1;
+            UInt16 pin2 = userSettings.DGMDigPin2;
 
             for (int i = 0; i < 16; ++i)
             {
-                breaker = ((dig0 & 1) == 1);
-                breakout = ((dig1 & 1) == 1);
+                pin1On = ((pin1 & 1) == 1);
+                pin2On = ((pin2 & 1) == 1);
                 if (i == senSlot)
                     break;
-                dig0 >>= 1;
-                dig1 >>= 1;
+                pin1 >>= 1;
+                pin2 >>= 1;
             }
 
             SensorBase sensor = new SensorBase();
-            int conf = (breaker ? 1 : 0) + (breakout ? 2 : 0);
+            int conf = (pin1On ? 1 : 0) + (pin2On ? 2 : 0);
 
             switch (senType)
             {
@@ -800,7 +800,7 @@ namespace TPMControlUtility
         public void PairSensor(int n)
         {
             SensorInfo si;
-            SensorInfo index = null;
+            SensorInfo knownInfo = null;
             SmartCache sc = new SmartCache();
 
             m_tpm.StopMonitorMode();
@@ -817,20 +817,20 @@ namespace TPMControlUtility
                 {
                     if (m_tpm.sensorInfo[i].Serial == pairing_window.id)
                     {
-                        index = m_tpm.sensorInfo[i];
+                        knownInfo = m_tpm.sensorInfo[i];
                         m_tpm.sensorInfo[i] = new SensorInfo();
                         m_tpm.WriteFlashSensorData(i);
                     }
                 }
-                if (index == null)
-                    index = sc.Find(pairing_window.id);
-                if (index != null)
+                if (knownInfo == null)
+                    knownInfo = sc.Find(pairing_window.id);
+                if (knownInfo != null)
                 {
-                    m_tpm.sensorInfo[n - 1] = index;
+                    m_tpm.sensorInfo[n - 1] = knownInfo;
                 }
 
                 si = m_tpm.GetSensorInfo(n - 1);
-                if (index == null)
+                if (knownInfo == null)
                 {
                     si.Type = pairing_window.sensorType;
                     si.Serial = pairing_window.id;
@@ -992,26 +992,26 @@ namespace TPMControlUtility
 
                     //convert to byte array
                     byte[] emgbytes = new byte[emgwave.Length * sizeof(float)];
-                    int bo = 0;
+                    int byteOffset = 0;
                     for (int p=0; p<emgwave.Length; ++p)
                     {
                         byte[] byteWave = BitConverter.GetBytes(emgwave[p]);
                         if ((mConfig.isLittleEndian && !BitConverter.IsLittleEndian) || (!mConfig.isLittleEndian && BitConverter.IsLittleEndian))
                             Array.Reverse(byteWave);
-                        Array.Copy(byteWave, 0, emgbytes, bo, sizeof(float));
-                        bo += sizeof(float);
+                        Array.Copy(byteWave, 0, emgbytes, byteOffset, sizeof(float));
+                        byteOffset += sizeof(float);
                     }
 
                     //convert to byte array
                     byte[] accbytes = new byte[accwave.Length * sizeof(float)];
-                    bo = 0;
+                    byteOffset = 0;
                     for (int p = 0; p < accwave.Length; ++p)
                     {
                         byte[] byteWave = BitConverter.GetBytes(accwave[p]);
                         if ((mConfig.isLittleEndian && !BitConverter.IsLittleEndian) || (!mConfig.isLittleEndian && BitConverter.IsLittleEndian))
                             Array.Reverse(byteWave);
-                        Array.Copy(byteWave, 0, accbytes, bo, sizeof(float));
-                        bo += sizeof(float);
+                        Array.Copy(byteWave, 0, accbytes, byteOffset, sizeof(float));
+                        byteOffset += sizeof(float);
                     }
 
                     //Send over network to each client
