@@ -334,7 +334,7 @@ namespace TPMControlUtility
                         if(m_tpm.sensorInfo[slot].Type<26)
                             return ((char)(m_tpm.sensorInfo[slot].Type + 65)).ToString();
                         else
-                            return ("A" + (char)(m_tpm.sensorInfo[slot].Type + 39)).ToString();
+                            return "A" + (char)(m_tpm.sensorInfo[slot].Type + 39);
                     case "SERIAL?":
                         return string.Format("SID-{0:0000}", m_tpm.sensorInfo[slot].Serial);
                     case "SETMODE":
@@ -632,11 +632,11 @@ namespace TPMControlUtility
 
                 string[] param = message.Split(' ');
 
-                if (param[1].ToString().Contains("ON"))
+                if (param[1].Contains("ON"))
                 {
                     upsampling = true;
                 }
-                else if (param[1].ToString().Contains("OFF"))
+                else if (param[1].Contains("OFF"))
                 {
                     upsampling = false;
                 }
@@ -728,7 +728,7 @@ namespace TPMControlUtility
                 pin2 >>= 1;
             }
 
-            SensorBase sensor = new SensorBase();
+            SensorBase sensor;
             int conf = (pin1On ? 1 : 0) + (pin2On ? 2 : 0);
             
             switch (senType)
@@ -781,7 +781,7 @@ namespace TPMControlUtility
                 pin2 >>= 1;
             }
 
-            SensorBase sensor = new SensorBase();
+            SensorBase sensor;
             int conf = (pin1On ? 1 : 0) + (pin2On ? 2 : 0);
 
             switch (senType)
@@ -942,11 +942,9 @@ namespace TPMControlUtility
                     float[] emgwave = new float[numPts];
                     for (int i = 0; i < 16; ++i)
                     {
-                        int k = 0;
                         for (int j = 0; j < hfdata[i].Length; ++j)
                         {    
-                            int l = ((k + j) * CHANNEL_COUNT / 4 + i);
-                            emgwave[l] = hfdata[i][j];
+                            emgwave[j * CHANNEL_COUNT / 4 + i] = hfdata[i][j];
                         }
                     }
 
