@@ -8,7 +8,7 @@ using Xunit;
 
 namespace TPMControlUtility.Tests
 {
-    // Jobs J4-J9: the SDK command and data ports of TrignoSdkServer over loopback, on the stand-in base.
+    // The SDK command and data ports of TrignoSdkServer over loopback, on the stand-in base.
     public class SdkServerTests
     {
         private readonly WSSettings settings = Bench.Fresh();

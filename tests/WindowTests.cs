@@ -12,7 +12,7 @@ using Xunit;
 
 namespace TPMControlUtility.Tests
 {
-    // Jobs J1-J3 and J10-J13: the main window as Main runs it, on the stand-in base, under a display.
+    // The main window as Main runs it, on the stand-in base, under a display.
     public class WindowTests
     {
         private readonly WSSettings settings = Bench.Fresh();
